@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace InstallerStub;
+
+public partial class App : Application
+{
+}
