@@ -1,0 +1,4 @@
+# Prints the full path of the app package extracted to [SCRIPT_DIR].
+$package = Get-ChildItem -Path '[SCRIPT_DIR]' -Filter '*.msix*' -Recurse -File | Select-Object -First 1
+if (-not $package) { throw 'No app package found in [SCRIPT_DIR]' }
+$package.FullName
