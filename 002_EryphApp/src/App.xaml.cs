@@ -69,6 +69,7 @@ public partial class App
                 switch (m.Type)
                 {
                     case ApplicationMessageType.Shutdown:
+                    case ApplicationMessageType.ExitForError:
                         dispatcher.BeginInvoke((Action)Shutdown);
                         break;
 

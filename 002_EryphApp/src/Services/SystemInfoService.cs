@@ -88,7 +88,7 @@ public class SystemInfoService : ISystemInfoService
             // Runs the checks in a separate Windows PowerShell 5.1 process, so Get-Service,
             // Get-Module and Get-Command see that host's modules rather than those of the
             // SDK-hosted engine. The process and runspace are disposed when the update ends.
-            await using var runSpaceProcess = new PowerShellProcessInstance(new Version(5, 1), null, null, false);
+            using var runSpaceProcess = new PowerShellProcessInstance(new Version(5, 1), null, null, false);
             using var runSpace = RunspaceFactory.CreateOutOfProcessRunspace(
                 new TypeTable(Array.Empty<string>()), runSpaceProcess);
 

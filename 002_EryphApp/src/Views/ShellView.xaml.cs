@@ -101,7 +101,7 @@ public partial class ShellView : IHasDependencies, IRecipient<ApplicationError>,
 
     private void OnNavigationSelectionChanged(object sender, RoutedEventArgs e)
     {
-        if (sender is not NavigationView)
+        if (sender is not Wpf.Ui.Controls.NavigationView)
             return;
 
         if(DataContext is not ShellViewModel viewModel)

@@ -426,7 +426,7 @@ public class EryphAppPipeServer : BackgroundService
                                     };
 
                                     _logger.LogTrace("client {clientId}: sending UpdateInstallMode response", clientId);
-                                    await pipe.WriteMessage("product_state_response", stateResponse, stoppingToken);
+                                    await pipe.WriteMessage("boolean_response", stateResponse, stoppingToken);
                                 }
 
                                 break;
