@@ -13,13 +13,12 @@ internal class PageProvider(Container container) : INavigationViewPageProvider
 {
     public object? GetPage(Type pageType)
     {
-        if (!typeof(FrameworkElement).IsAssignableFrom(pageType))
-        {
-            var viewType = typeof(INavigableView<>).MakeGenericType(pageType);
-            pageType = typeof(PageProvider).Assembly.GetTypes()
-                .FirstOrDefault(t => !t.IsAbstract && viewType.IsAssignableFrom(t))!;
-        }
+        if (typeof(FrameworkElement).IsAssignableFrom(pageType))
+            return container.GetInstance(pageType);
 
-        return pageType is null ? null : container.GetInstance(pageType);
+        var viewType = typeof(INavigableView<>).MakeGenericType(pageType);
+        var page = typeof(PageProvider).Assembly.GetTypes()
+            .FirstOrDefault(t => !t.IsAbstract && viewType.IsAssignableFrom(t));
+        return page is null ? null : container.GetInstance(page);
     }
 }

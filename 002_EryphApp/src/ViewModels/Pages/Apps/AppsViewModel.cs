@@ -24,7 +24,7 @@ public class AppsViewModel(
     public object GetViewData()
     {
         if (_viewData is null)
-            _ = Refresh();
+            _ = Task.Run(Refresh);
         return _viewData ?? new AppsViewData(null, [], []);
     }
 
@@ -36,7 +36,7 @@ public class AppsViewModel(
                 Messenger.Send(new GotoPathMessage(["apps", $"install-{data}"]));
                 break;
             case "focus":
-                _ = Refresh();
+                _ = Task.Run(Refresh);
                 break;
         }
     }
