@@ -104,17 +104,15 @@ public partial class App
                         Settings.Default.AppState = encodedState;
                         Settings.Default.Save();
 
-                        var args = Environment.CommandLine;
+                        var args = Environment.GetCommandLineArgs().Skip(1);
 
                         try
                         {
 
                             // The "runas" verb shows the UAC prompt. Declining it throws, and the
                             // catch clears the stored state.
-                            var elevatedProcess = Process.Start(new ProcessStartInfo
+                            var elevatedProcess = Process.Start(new ProcessStartInfo(exePath, args)
                             {
-                                FileName = exePath,
-                                Arguments = args!,
                                 UseShellExecute = true,
                                 Verb = "runas"
                             });

@@ -554,8 +554,9 @@ namespace InstallerStub
             try
             {
                 string query = $"SELECT {propertyName} FROM {className}";
-                var searcher = new ManagementObjectSearcher(query);
-                var results = searcher.Get().Cast<ManagementObject>();
+                using var searcher = new ManagementObjectSearcher(query);
+                using var collection = searcher.Get();
+                var results = collection.Cast<ManagementObject>();
                 // Return the value of the specified property from the first instance.
                 return results.First().Properties[propertyName].Value.ToString();
 

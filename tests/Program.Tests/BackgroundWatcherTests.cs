@@ -94,15 +94,45 @@ public class BackgroundWatcherTests
         var watcher = CreateSystemWatcher(new ApplicationStateService { BackgroundMode = true }, systemInfo,
             products, pool);
         await watcher.StartAsync(CancellationToken.None);
-        await Wait.Until(() => products.ProductUpdates == 1 && products.ModuleUpdates == 1);
+        await Wait.Until(() => systemInfo.Updates == 1 && products.ProductUpdates == 1 && products.ModuleUpdates == 1);
 
         _messenger.Send(new InstallationModeMessage(true));
-        Assert.Equal(0, systemInfo.Updates);
+        Assert.Equal(1, systemInfo.Updates);
         _messenger.Send(new InstallationModeMessage(false));
 
         await Wait.Until(() => products.ProductUpdates == 2 && products.ModuleUpdates == 2);
-        Assert.Equal(1, systemInfo.Updates);
+        Assert.Equal(2, systemInfo.Updates);
         Assert.Empty(pool.Requests);
         await watcher.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Active_instance_refreshes_modules_when_a_module_file_is_created()
+    {
+        var modulesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+            "WindowsPowerShell", "Modules");
+        var moduleFolder = Path.Combine(modulesPath, "Eryph.Test", "1.0.0");
+        Directory.CreateDirectory(moduleFolder);
+        var products = new CountingProductServices();
+        var watcher = CreateSystemWatcher(new ApplicationStateService { BackgroundMode = true },
+            new CountingSystemInfoService(), products, new FakeConnectionPool());
+        try
+        {
+            await watcher.StartAsync(CancellationToken.None);
+            await Wait.Until(() => products.ModuleUpdates == 1);
+
+            var files = 0;
+            await Wait.Until(() =>
+            {
+                File.WriteAllText(Path.Combine(moduleFolder, $"Eryph.Test{files++}.psm1"), "");
+                return products.ModuleUpdates > 1;
+            });
+        }
+        finally
+        {
+            await watcher.StopAsync(CancellationToken.None);
+            watcher.Dispose();
+            Directory.Delete(Path.Combine(modulesPath, "Eryph.Test"), true);
+        }
     }
 }

@@ -163,6 +163,7 @@ public partial class BrowserUIControl : IRecipient<PageStateChanged>,
             {
                 var ms = new MemoryStream(new byte[entry.Length]);
                 stream.CopyTo(ms);
+                ms.Position = 0;
 
                 e.Response = WebViewEnvironment?.CreateWebResourceResponse(ms, 200, "Ok", null);
                 e.Response?.Headers.AppendHeader("Content-Type", MimeTypes.FindForFile(path));

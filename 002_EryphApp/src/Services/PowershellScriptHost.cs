@@ -29,9 +29,6 @@ internal class PowershellScriptHost : IPowershellScriptHost
         foreach (var parameter in parameters)
             powershell.AddParameter(parameter.Key, parameter.Value);
 
-        var lastProgressKey = "";
-        var lastProgressMessage = "";
-
         powershell.Streams.Information.DataAdded += (_, args) =>
         {
             var info = powershell.Streams.Information[args.Index];
@@ -77,14 +74,9 @@ internal class PowershellScriptHost : IPowershellScriptHost
                 Type = InstallationMessageType.Error,
             });
 
-            // The latest error becomes the text that later progress updates carry.
-            lastProgressKey = key;
-            lastProgressMessage = errorMessage;
-
         };
 
-        // Progress records carry no message of their own; they repeat the last error key and text,
-        // which start empty.
+        // Each progress activity keeps one entry, which shows its latest status.
         powershell.Streams.Progress.DataAdded += (_, args) =>
         {
             var progress = powershell.Streams.Progress[args.Index];
@@ -95,8 +87,8 @@ internal class PowershellScriptHost : IPowershellScriptHost
 
             reportProgress(new InstallationMessage
             {
-                Key = lastProgressKey,
-                Message = lastProgressMessage,
+                Key = (progress.ActivityId + progress.Activity).GetHashCode().ToString(),
+                Message = progress.StatusDescription,
                 Type = InstallationMessageType.Info,
                 Progress = percent
             });
@@ -105,14 +97,12 @@ internal class PowershellScriptHost : IPowershellScriptHost
 
         var asyncResult = powershell.InvokeAsync();
 
-        // Registered after invocation starts so Stop targets a running pipeline; Stop is skipped
-        // once errors have occurred.
+        // Registered after invocation starts so Stop targets a running pipeline.
         await using var registration = cancellationToken.Register(() =>
         {
             try
             {
-                if (!powershell.HadErrors)
-                    powershell.Stop();
+                powershell.Stop();
             }
             catch (Exception ex)
             {

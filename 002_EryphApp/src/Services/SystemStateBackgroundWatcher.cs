@@ -93,6 +93,7 @@ internal class SystemStateBackgroundWatcher(
             logger.LogDebug("First time update of system and product info");
             // Local state is refreshed once before any waiting, so the UI has data even while
             // another instance owns the watching.
+            await UpdateSystemInfo();
             await UpdateProductsState(true);
             await UpdateModulesState(true);
 
@@ -554,7 +555,7 @@ internal class SystemStateBackgroundWatcher(
     private async Task SystemInformationUpdater()
     {
         // The first tick arrives after 10 minutes, not immediately. The initial system info comes
-        // from the refresh that Receive runs when installation mode ends.
+        // from the first time update in DoWork.
         using var systemUpdater = new PeriodicTimer(TimeSpan.FromMinutes(10));
         try
         {

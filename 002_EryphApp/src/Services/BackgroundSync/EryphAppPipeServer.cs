@@ -59,12 +59,14 @@ public class EryphAppPipeServer : BackgroundService
             // are scoped per user and package family.
             var userId = _userInfo.Sid ?? throw new InvalidOperationException("User id missing");
 
-            // Creating the mutex with initiallyOwned false does not take ownership. A
-            // WaitHandleCannotBeOpenedException from here is caught below and treated as "another
-            // instance is running".
+            // Creating the mutex with initiallyOwned false does not take ownership. When the mutex
+            // already exists, the WaitHandleCannotBeOpenedException thrown here is caught below and
+            // treated as "another instance is running".
             var instanceMutexName = $"eryph-app-bg/{_packageInfo.PackageFamily}/{userId}";
 
-            using Mutex m = new(false, instanceMutexName);
+            using Mutex m = new(false, instanceMutexName, out var createdNew);
+            if (!createdNew)
+                throw new WaitHandleCannotBeOpenedException();
 
             // Clients must build exactly this name to reach the server. Any change here must also
             // be made on the client side.
@@ -185,7 +187,7 @@ public class EryphAppPipeServer : BackgroundService
             while(!stoppingToken.IsCancellationRequested && pipe.IsConnected)
             {
                 string? request;
-                // Starts as a non-blank value so the INIT loop body runs at least once.
+                // Starts as a non-null value so the INIT loop body runs at least once.
                 var clientInit = "NONE";
 
                 try
@@ -193,12 +195,12 @@ public class EryphAppPipeServer : BackgroundService
                     // The client has one minute to send INIT. Once that minute runs out, the reads
                     // for INIT stop and the session is closed as idle.
                     using var readCts = new CancellationTokenSource(TimeSpan.FromMinutes(1));
-                    var readCt = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, readCts.Token)
-                        .Token;
+                    using var readLinkedCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, readCts.Token);
+                    var readCt = readLinkedCts.Token;
 
                     // Blank lines are skipped. Any other non-INIT line gets an error response, and
                     // the loop keeps waiting for INIT.
-                    while (!string.IsNullOrWhiteSpace(clientInit) && !readCt.IsCancellationRequested)
+                    while (clientInit is not null && !readCt.IsCancellationRequested)
                     {
                         // A new reader is created for every line, with leaveOpen, so no buffered
                         // data outlives the read.
@@ -245,8 +247,9 @@ public class EryphAppPipeServer : BackgroundService
                 {
                     // A separate one-minute window applies to the request line after SEND.
                     using var readTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(1));
-                    var readCt = CancellationTokenSource
-                        .CreateLinkedTokenSource(stoppingToken, readTimeout.Token).Token;
+                    using var readLinkedCts = CancellationTokenSource
+                        .CreateLinkedTokenSource(stoppingToken, readTimeout.Token);
+                    var readCt = readLinkedCts.Token;
 
                     // The reader is closed right after one line so that the response can be
                     // written on the same stream.
@@ -254,7 +257,7 @@ public class EryphAppPipeServer : BackgroundService
                     request = await reader.ReadLineAsync( readCt);
                     reader.Close();
                 }
-                catch (TaskCanceledException e)
+                catch (OperationCanceledException e)
                 {
                     _logger.LogDebug(e, "client {clientId}: Timeout waiting for message. Closing", clientId);
                     // client is not sending requests anymore, so we close the connection
