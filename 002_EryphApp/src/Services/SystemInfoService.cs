@@ -13,7 +13,7 @@ namespace Eryph.App.Services;
 
 public class SystemInfoService : ISystemInfoService
 {
-    private ILogger db;
+    private ILogger _logger;
     private readonly NETWORKLIST.INetworkListManager _networkListManager;
 
     private bool _pendingRestart;
@@ -23,7 +23,7 @@ public class SystemInfoService : ISystemInfoService
     public SystemInfoService(
         ILogger log)
     {
-        db = log;
+        _logger = log;
         // The Network List Manager COM object is created once and queried live on each
         // HasInternetConnection call.
         _networkListManager = new NETWORKLIST.NetworkListManagerClass();
@@ -83,7 +83,7 @@ public class SystemInfoService : ISystemInfoService
             await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
             lockTaken = true;
 
-            db.LogDebug("Updating system info");
+            _logger.LogDebug("Updating system info");
             
             // Runs the checks in a separate Windows PowerShell 5.1 process, so Get-Service,
             // Get-Module and Get-Command see that host's modules rather than those of the
@@ -116,7 +116,7 @@ public class SystemInfoService : ISystemInfoService
                 GetVcRuntimeVersion()
             );
             
-            db.LogTrace("Dumping new systemInfo: {@systeminfo}", result);
+            _logger.LogTrace("Dumping new systemInfo: {@systeminfo}", result);
             
             _currentSystemInfo = result;
 
@@ -124,7 +124,7 @@ public class SystemInfoService : ISystemInfoService
         }
         catch (Exception ex)
         {
-            db.LogError(ex, "Error collecting system information");
+            _logger.LogError(ex, "Error collecting system information");
             throw;
         }
         finally
@@ -152,21 +152,21 @@ public class SystemInfoService : ISystemInfoService
 
             // Version string may be formatted like "v14.44.35208.00"
             // Remove leading 'v' if present
-            db.LogTrace("VC Runtime Version: {Version}", versionString);
+            _logger.LogTrace("VC Runtime Version: {Version}", versionString);
             // Strips a leading 'v', so "v14.44.35208.00" parses as 14.44.35208.0. Any missing key,
             // empty value, unparsable string or exception yields Version 0.0.
             return Version.TryParse(versionString.TrimStart('v'), out var version) ? version : new Version();
         }
         catch (Exception ex)
         {
-            db.LogError(ex, "Error reading VC Runtime version from registry");
+            _logger.LogError(ex, "Error reading VC Runtime version from registry");
             return new Version();
         }
     }
 
     private string GetWindowsVersion()
     {
-        db.LogTrace("Reading WIndows Version");
+        _logger.LogTrace("Reading WIndows Version");
         // Using WMI to get the OS caption
         using var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
         foreach (var obj in searcher.Get())
@@ -174,7 +174,7 @@ public class SystemInfoService : ISystemInfoService
             // Only the first WMI row is used. A null Caption gives an empty string, and the
             // OSVersion fallback applies only when the query returns no rows.
             var version = obj["Caption"]?.ToString() ?? string.Empty;
-            db.LogTrace("Windows Version: {Caption}", version);
+            _logger.LogTrace("Windows Version: {Caption}", version);
             return version;
         }
 
@@ -186,19 +186,19 @@ public class SystemInfoService : ISystemInfoService
         var result = new List<string>();
 
         // Check for eryph-zero
-        db.LogTrace("Checking for Eryph Apps");
+        _logger.LogTrace("Checking for Eryph Apps");
 
         // A PATH hit takes precedence. The Program Files location is probed only when nothing was
         // found on PATH.
         var eryphZeroExecutablePath = FilePathHelper.GetFullPathFromWindows("eryph-zero.exe");
         if (eryphZeroExecutablePath is not null)
         {
-            db.LogTrace("Found eryph-zero at {ExecutablePath}", eryphZeroExecutablePath);
+            _logger.LogTrace("Found eryph-zero at {ExecutablePath}", eryphZeroExecutablePath);
         }
 
         if (eryphZeroExecutablePath is null)
         {
-            db.LogTrace("eryph-zero not found in PATH, checking default installation path");        
+            _logger.LogTrace("eryph-zero not found in PATH, checking default installation path");        
             eryphZeroExecutablePath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "eryph",
@@ -209,24 +209,24 @@ public class SystemInfoService : ISystemInfoService
 
         if (File.Exists(eryphZeroExecutablePath))
         {
-            db.LogTrace("Found eryph-zero at {ExecutablePath}", eryphZeroExecutablePath);
+            _logger.LogTrace("Found eryph-zero at {ExecutablePath}", eryphZeroExecutablePath);
             result.Add("eryph-zero");
         }
 
         // Check for eryph-packer
-        db.LogTrace("Checking for eryph-packer");
+        _logger.LogTrace("Checking for eryph-packer");
         
         // eryph-packer falls back to the per-user LocalApplicationData location, not Program
         // Files.
         var eryphPackerExecutablePath = FilePathHelper.GetFullPathFromWindows("eryph-packer.exe");
         if (eryphPackerExecutablePath is not null)
         {
-            db.LogTrace("Found eryph-packer at {ExecutablePath}", eryphPackerExecutablePath);
+            _logger.LogTrace("Found eryph-packer at {ExecutablePath}", eryphPackerExecutablePath);
         }
         
         if (eryphPackerExecutablePath is null)
         {
-            db.LogTrace("eryph-packer not found in PATH, checking default installation path");
+            _logger.LogTrace("eryph-packer not found in PATH, checking default installation path");
             eryphPackerExecutablePath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "eryph",
@@ -237,13 +237,13 @@ public class SystemInfoService : ISystemInfoService
 
         if (File.Exists(eryphPackerExecutablePath))
         {
-            db.LogTrace("Found eryph-packer at {ExecutablePath}", eryphPackerExecutablePath);
+            _logger.LogTrace("Found eryph-packer at {ExecutablePath}", eryphPackerExecutablePath);
             result.Add("eryph-packer");
         }
 
         // Check for eryph-compute-client module
         {
-            db.LogTrace("Checking for eryph-compute-client");
+            _logger.LogTrace("Checking for eryph-compute-client");
             using var powerShell = PowerShell.Create(runSpace);
             
             var moduleResult = await powerShell
@@ -255,7 +255,7 @@ public class SystemInfoService : ISystemInfoService
 
             if (moduleResult.Count > 0)
             {
-                db.LogTrace("Found eryph-compute-client");
+                _logger.LogTrace("Found eryph-compute-client");
                 result.Add("eryph-compute-client");
             }
         }
@@ -263,7 +263,7 @@ public class SystemInfoService : ISystemInfoService
         // Check for eryph-identity-client module
         {
             using var powerShell = PowerShell.Create(runSpace);
-            db.LogTrace("Checking for eryph-identity-client");
+            _logger.LogTrace("Checking for eryph-identity-client");
             
             var moduleResult = await powerShell
                 .AddCommand("Get-Module")
@@ -277,7 +277,7 @@ public class SystemInfoService : ISystemInfoService
             if (moduleResult.Count <= 0) 
                 return result.ToArray();
 
-            db.LogTrace("Found eryph-identity-client");
+            _logger.LogTrace("Found eryph-identity-client");
             result.Add("eryph-identity-client");
         }
 
@@ -288,13 +288,13 @@ public class SystemInfoService : ISystemInfoService
     {
         try
         {
-            db.LogTrace("Checking if virtualization is enabled");
+            _logger.LogTrace("Checking if virtualization is enabled");
             using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
             
             // Takes the first computer-system row. A missing row or a non-boolean value counts as
             // no hypervisor.
             var hypervisorPresent = searcher.Get().Cast<ManagementObject>().FirstOrDefault()?["HypervisorPresent"] as bool? ?? false;
-            db.LogTrace("Hypervisor Present: {HypervisorPresent}", hypervisorPresent);
+            _logger.LogTrace("Hypervisor Present: {HypervisorPresent}", hypervisorPresent);
 
             // When a hypervisor is already running, the result is true whether or not the vmms
             // service was found.
@@ -302,7 +302,7 @@ public class SystemInfoService : ISystemInfoService
             {
                 if (hyperVInstalled)
                 {
-                    db.LogTrace("Hypervisor present and Hyper-V installed");
+                    _logger.LogTrace("Hypervisor present and Hyper-V installed");
                     return true;
                 }
 
@@ -312,12 +312,12 @@ public class SystemInfoService : ISystemInfoService
             // Used only when no hypervisor is running. Both the firmware flag and the monitor-mode
             // extensions on the first processor must be true. A missing processor row yields
             // false.
-            using var searcher2 = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-            var processor = searcher2.Get().Cast<ManagementObject>().FirstOrDefault();
+            using var processorSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
+            var processor = processorSearcher.Get().Cast<ManagementObject>().FirstOrDefault();
             var virtualizationFirmwareEnabled = processor?["VirtualizationFirmwareEnabled"] as bool? ?? false;
             var vmMonitorModeExtensions = processor?["VMMonitorModeExtensions"] as bool? ?? false;
             
-            db.LogTrace("Virtualization Enabled: {VirtualizationEnabled}, VM Monitor Mode Extensions: {VmMonitorModeExtensions}", virtualizationFirmwareEnabled, vmMonitorModeExtensions);
+            _logger.LogTrace("Virtualization Enabled: {VirtualizationEnabled}, VM Monitor Mode Extensions: {VmMonitorModeExtensions}", virtualizationFirmwareEnabled, vmMonitorModeExtensions);
             
             // Check if virtualization is enabled in BIOS/UEFI
             // This checks both the CPU feature and if it's actually enabled in firmware
@@ -327,7 +327,7 @@ public class SystemInfoService : ISystemInfoService
         {
             // Any WMI failure is reported as virtualization disabled rather than failing the whole
             // snapshot.
-            db.LogError(e, "Error checking virtualization status");
+            _logger.LogError(e, "Error checking virtualization status");
             // If we can't determine, return false
             return false;
         }
@@ -338,7 +338,7 @@ public class SystemInfoService : ISystemInfoService
         using var powerShell = PowerShell.Create(runSpace);
         // Check for Hyper-V Service
         
-        db.LogTrace("Checking for Hyper-V Service");
+        _logger.LogTrace("Checking for Hyper-V Service");
         
         // With ErrorAction SilentlyContinue, a missing vmms service produces an empty result
         // instead of an exception, so the count alone decides.
@@ -348,7 +348,7 @@ public class SystemInfoService : ISystemInfoService
             .AddParameter("ErrorAction", "SilentlyContinue")
             .InvokeAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
 
-        db.LogTrace("Hyper-V Service found: {found}", serviceResult.Count > 0);
+        _logger.LogTrace("Hyper-V Service found: {found}", serviceResult.Count > 0);
         
         return serviceResult.Count > 0;
     }
@@ -357,7 +357,7 @@ public class SystemInfoService : ISystemInfoService
     {
         using var powerShell = PowerShell.Create(runSpace);
         // Check for Hyper-V PowerShell Module
-        db.LogTrace("Checking for Hyper-V PowerShell Module");
+        _logger.LogTrace("Checking for Hyper-V PowerShell Module");
         // Get-VM being resolvable stands in for the Hyper-V module being available in the 5.1
         // process.
         var moduleResult = await powerShell
@@ -366,14 +366,14 @@ public class SystemInfoService : ISystemInfoService
             .AddParameter("ErrorAction", "SilentlyContinue")
             .InvokeAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
 
-        db.LogTrace("Hyper-V PowerShell Module found: {found}", moduleResult.Count > 0);
+        _logger.LogTrace("Hyper-V PowerShell Module found: {found}", moduleResult.Count > 0);
         
         return moduleResult.Count > 0;
     }
 
     private IEnumerable<string> GetIpV4Networks()
     {
-        db.LogTrace("Getting IPv4 Networks");
+        _logger.LogTrace("Getting IPv4 Networks");
         try
         {
             // One entry is produced per IPv4 unicast address on every interface, including
@@ -396,7 +396,7 @@ public class SystemInfoService : ISystemInfoService
         catch (Exception e)
         {
             // Any enumeration failure yields an empty list so the snapshot can still be built.
-            db.LogError(e, "Error getting IPv4 Networks");
+            _logger.LogError(e, "Error getting IPv4 Networks");
             return [];
         }
     }
