@@ -156,14 +156,14 @@ public partial class App
 
             // In background mode the empty BackgroundWindow becomes MainWindow in place of the
             // main window.
-            var hasContent = container.GetInstance<ApplicationStateService>().BackgroundMode;
+            var backgroundMode = container.GetInstance<ApplicationStateService>().BackgroundMode;
 
-            if (hasContent)
+            if (backgroundMode)
                 MainWindow = new BackgroundWindow();
             else
                 messenger.Send(new ApplicationMessage { Type = ApplicationMessageType.OpenApp });
 
-            if (!hasContent)
+            if (!backgroundMode)
             {
                 Toolkit.ToastNotificationManagerCompat.OnActivated += toastArgs =>
                 {

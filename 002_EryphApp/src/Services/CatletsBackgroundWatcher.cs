@@ -34,12 +34,12 @@ public class CatletsBackgroundWatcher : BackgroundService, IRecipient<Installati
 
             await UpdateCatlets(stoppingToken);
 
-            using var clientsUpdater = new PeriodicTimer(TimeSpan.FromMinutes(1));
+            using var catletsUpdater = new PeriodicTimer(TimeSpan.FromMinutes(1));
             try
             {
                 // Ticks every minute; cancellation ends the loop via OperationCanceledException,
                 // treated as normal shutdown.
-                while (await clientsUpdater.WaitForNextTickAsync(stoppingToken))
+                while (await catletsUpdater.WaitForNextTickAsync(stoppingToken))
                     await UpdateCatlets(stoppingToken);
             }
             catch (OperationCanceledException)
