@@ -198,14 +198,14 @@ internal class SystemStateBackgroundWatcher(
             logger.LogTrace("Online update check");
             var products = await productInfoService.GetCachedInstallState(CancellationToken);
             var modules = await modulesInfoService.GetCachedModulesState(CancellationToken);
-            var anyMissing = false;
+            var anyUpdateAvailable = false;
             foreach (var product in products) logger.LogTrace("Current Product state: {@product}", product);
 
             foreach (var module in modules) logger.LogTrace("Current module state: {@module}", module);
 
             // Only installed items that lack an online version trigger an online refresh.
-            // anyMissing is set only inside these branches. If every installed item already had an
-            // online version, no component toast is shown on this pass.
+            // anyUpdateAvailable is set only inside these branches. If every installed item already
+            // had an online version, no component toast is shown on this pass.
             if (products.Where(x => !string.IsNullOrWhiteSpace(x.InstalledVersion))
                 .Any(x => string.IsNullOrWhiteSpace(x.AvailableVersion)))
             {
@@ -228,7 +228,7 @@ internal class SystemStateBackgroundWatcher(
                                 "Product {product} has new version available: {availableVersion}",
                                 product.Name,
                                 product.AvailableVersion);
-                            anyMissing = true;
+                            anyUpdateAvailable = true;
                         }
                         else
                         {
@@ -265,7 +265,7 @@ internal class SystemStateBackgroundWatcher(
                             logger.LogInformation(
                                 "Module {product} has new version available: {availableVersion}",
                                 module.Name, module.AvailableVersion);
-                            anyMissing = true;
+                            anyUpdateAvailable = true;
                         }
                         else
                         {
@@ -282,7 +282,7 @@ internal class SystemStateBackgroundWatcher(
                 logger.LogTrace("All modules have online version");
             }
 
-            if (anyMissing)
+            if (anyUpdateAvailable)
             {
                 if (stateService is { BackgroundMode: false, BackgroundTaskRunning: true } &&
                     stateService.ActivationKind == Windows.ApplicationModel.Activation.ActivationKind.Launch ||
@@ -329,7 +329,7 @@ internal class SystemStateBackgroundWatcher(
                     }
                     else
                     {
-                        if ((stateService is not { BackgroundMode: true }))
+                        if (stateService is not { BackgroundMode: true })
                         {
                             logger.LogTrace(
                                 "Skipping self update check - not running in background mode");
@@ -353,21 +353,21 @@ internal class SystemStateBackgroundWatcher(
                                     "Reading appinstaller from https://releases.vendor.example/eryph/app/stable.appinstaller");
                                 var url = new Uri(
                                     "https://releases.vendor.example/eryph/app/stable.appinstaller");
-                                using var httpClientHandler = new HttpClient();
+                                using var httpClient = new HttpClient();
                                 try
                                 {
                                     var httpResponse =
-                                        await httpClientHandler.GetAsync(url, CancellationToken);
+                                        await httpClient.GetAsync(url, CancellationToken);
 
                                     httpResponse.EnsureSuccessStatusCode();
                                     await using var httpResponseStream =
                                         await httpResponse.Content.ReadAsStreamAsync(CancellationToken);
-                                    var appInstallerText =
+                                    var appInstallerVersion =
                                         AppInstallerReader.GetVersionFromAppInstaller(
                                             httpResponseStream);
 
-                                    if (string.IsNullOrWhiteSpace(appInstallerText) ||
-                                        !Version.TryParse(appInstallerText, out var stableVersion))
+                                    if (string.IsNullOrWhiteSpace(appInstallerVersion) ||
+                                        !Version.TryParse(appInstallerVersion, out var stableVersion))
                                     {
                                         logger.LogDebug("No version found in appinstaller file");
                                     }
@@ -506,11 +506,10 @@ internal class SystemStateBackgroundWatcher(
             _inInstallation = message.ActiveInstallation;
             logger.LogDebug("Received InstallationModeMessage. Active: {Active}", _inInstallation);
 
-            var state = stateService;
             // A foreground instance with a live background instance forwards the mode, so the
             // background instance also pauses its refreshes. A timeout is expected when the server
             // is slow and is logged only at debug level.
-            if (state is { BackgroundMode: false, BackgroundTaskRunning: true })
+            if (stateService is { BackgroundMode: false, BackgroundTaskRunning: true })
             {
                 try
                 {
