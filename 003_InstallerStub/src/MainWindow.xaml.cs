@@ -362,8 +362,7 @@ namespace InstallerStub
                         // 0.25 to 0.45, because Next(5, 10) yields 5..9 and that is divided by 20.
                         if (progressRecord.PercentComplete == -1 || Progress.Value > progressRecord.PercentComplete)
                         {
-                            var random1 = random.Next(5, 10) / 20d;
-                            Progress.Value += random1;
+                            Progress.Value += random.Next(5, 10) / 20d;
                           logWriter.WriteLine($"PROGRESS: {Progress.Value} {progressRecord.PercentComplete} reported for {progressRecord.Activity}");
                         }
                         else if (progressRecord.PercentComplete > 70)
@@ -371,8 +370,7 @@ namespace InstallerStub
                             if (Progress.Value < 70)
                                 Progress.Value = 70;
 
-                            var random1 = random.Next(5, 10) / 30d;
-                            Progress.Value += random1;
+                            Progress.Value += random.Next(5, 10) / 30d;
                             logWriter.WriteLine($"PROGRESS: {Progress.Value} {progressRecord.PercentComplete} reported for {progressRecord.Activity}");
                         }
                         else

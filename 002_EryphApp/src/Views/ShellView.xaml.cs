@@ -273,7 +273,7 @@ public partial class ShellView : IHasDependencies, IRecipient<ApplicationError>,
 
             // Messages may arrive on any thread, and the snackbar and DataContext must be used on
             // the UI thread.
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 // Cancelled tasks are routine and are never shown to the user.
                 if (message.Exception is TaskCanceledException)
@@ -307,7 +307,7 @@ public partial class ShellView : IHasDependencies, IRecipient<ApplicationError>,
                     new SymbolIcon(SymbolRegular.ErrorCircle24),
                     TimeSpan.FromSeconds(10)
                 );
-            }));
+            });
         }
         catch (Exception e)
         {

@@ -11,7 +11,6 @@ using Eryph.App.IPC;
 using Eryph.App.Messages;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using CancellationTokenSource = System.Threading.CancellationTokenSource;
 
 namespace Eryph.App.Services.BackgroundSync;
 
@@ -64,7 +63,7 @@ public class EryphAppPipeServer : BackgroundService
             // treated as "another instance is running".
             var instanceMutexName = $"eryph-app-bg/{_packageInfo.PackageFamily}/{userId}";
 
-            using Mutex m = new(false, instanceMutexName, out var createdNew);
+            using Mutex instanceMutex = new(false, instanceMutexName, out var createdNew);
             if (!createdNew)
                 throw new WaitHandleCannotBeOpenedException();
 
