@@ -110,12 +110,11 @@ namespace InstallerStub
                     {
                         await fileStream.WriteAsync(buffer, 0, bytesRead);
                         totalBytesRead += bytesRead;
-                        var read = totalBytesRead;
                         Progress.Dispatcher.Invoke(() =>
                         {
                             // The copy phase fills the first 10% of the bar. For example, 40 MB
                             // read of 80 MB gives 5.
-                            Progress.Value = (double)read / totalBytes * 10;
+                            Progress.Value = (double)totalBytesRead / totalBytes * 10;
                         });
                     }
                 }
@@ -127,16 +126,15 @@ namespace InstallerStub
                 var progressStart = Progress.Value;
                 for (var i = 0; i < totalEntries; i++)
                 {
-                    var i1 = i;
                     Progress.Dispatcher.Invoke(() =>
                     {
                         // Files are already on disk once ExtractToDirectory returns, so this loop
                         // only moves the bar by a further 2 points in total. Every 10th file is
                         // logged. Example: with 50 files, the bar goes from 10 to 12.
-                        Progress.Value = progressStart + (i1 + 1) * 2 / (double)totalEntries;
+                        Progress.Value = progressStart + (i + 1) * 2 / (double)totalEntries;
 
-                        if (i1 % 10 == 0)
-                            logWriter.WriteLine($"Extracted {i1 + 1} of {totalEntries} files");
+                        if (i % 10 == 0)
+                            logWriter.WriteLine($"Extracted {i + 1} of {totalEntries} files");
                     });
                 }
 
